@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Generic;
+using System.Xml;
+
+namespace LORRIVEX.Comms.TCPIP
+{
+	/// <summary>
+	/// Xml server handles all interaction with all it's connected
+	/// Xml clients
+	/// </summary>
+	public class Tcp_XmlServer
+	{
+		#region Private Variables
+
+		TCP_Server _server;
+
+		#endregion
+
+		#region Constructors
+
+		/// <summary>
+		/// Constructor requires the port number on which it will be listening
+		/// for the client connections
+		/// </summary>
+		/// <param name="Port"></param>
+		public Tcp_XmlServer(int Port)
+		{
+			_server = new TCP_Server(Port);
+			_server.Receive+=new DataReceivedEventHandler(server_Receive);
+			_server.Connect += new ConnectEventHandler(server_Connect);
+			_server.Connected += new ConnectedEventHandler(server_Connected);
+			_server.ClientDisconneted+=new DisconnectedEventHandler(server_ClientDisconneted);
+		}
+		#endregion
+
+		#region Events
+
+		public event DisconnectedEventHandler Disconnected;
+		public event XmlReceivedHandler XmlReceive;
+		public event ConnectEventHandler Connect;
+		public event ConnectedEventHandler Connected;
+
+		#endregion
+
+		#region Public properties
+
+		public List<TCP_Client>  Clients
+		{
+			get { return _server.Clients; }
+		}
+
+		#endregion
+
+		#region Private Event Callbacks
+
+		private void server_ClientDisconneted(object Sender, EventArgs Args)
+		{
+			if(Disconnected != null)
+				Disconnected(Sender, Args);
+		}
+
+		private void server_Connected(TCP_Client client)
+		{
+			if(Connected != null)
+				Connected(client);
+		}
+
+		private void server_Connect(TCP_Client client, ref bool accept)
+		{
+			if(Connect != null)
+				Connect(client, ref accept);
+			else
+				accept = true;
+		}
+
+		/// <summary>
+		/// Each Receive reads whatever text is buffered and parses at most one element from it;
+		/// receivedString is trimmed by GetXmlText but then dropped, so text after the first
+		/// element and a partial frame split across reads are both lost.
+		/// </summary>
+		private void server_Receive(object Sender)
+		{
+			string receivedString = "";
+			(Sender as TCP_Client).ReadString(out receivedString);
+
+			XmlDocument TempXml;
+			string RootNode = FindRootNode(receivedString);
+			TempXml = GetXmlText(ref receivedString, RootNode);
+			
+			if(TempXml != null)
+			{
+				// A Xml text was found and was successfully read in as a xml document
+				OnXmlReceive(Sender,TempXml);
+			}
+		}
+
+		#endregion
+
+		#region Private Methods
+
+		/// <summary>
+		/// Returns the text between the first '&lt;' and the first '&gt;', or "" when either is
+		/// missing or the '&gt;' comes first. Example: "xx&lt;Msg&gt;..." gives "Msg". A tag with
+		/// attributes such as "&lt;Msg a='1'&gt;" yields "Msg a='1'", which GetXmlText then looks
+		/// for as a closing tag.
+		/// </summary>
+		private string FindRootNode(string s)
+		{
+			// Default to no root node (?)
+			int firstLessThanCharLocation = -1;
+			int firstGreaterThanCharLocation = -1;
+			string rootNode = "";
+
+			// find the first occurance of '<'
+			firstLessThanCharLocation = s.IndexOf('<');
+
+			if (firstLessThanCharLocation >= 0)
+			{
+				// found a '<'
+				firstGreaterThanCharLocation = s.IndexOf('>');
+
+				if (firstGreaterThanCharLocation >= 0)
+				{
+					if (firstLessThanCharLocation < firstGreaterThanCharLocation)
+					{
+						// extract the root node token
+						rootNode = s.Substring(firstLessThanCharLocation + 1, firstGreaterThanCharLocation - firstLessThanCharLocation - 1);
+					}
+				}
+			}
+			return rootNode;
+		}
+
+		/// <summary>
+		/// Finds "&lt;root&gt;" and the first "&lt;/root&gt;" after it, parses that span, and
+		/// removes everything up to the end of the closing tag from s. Returns null when either tag
+		/// is absent.
+		/// </summary>
+		private XmlDocument GetXmlText(ref string s, string rootNode)
+		{
+			int startLoc, endLoc;
+			XmlDocument XmlText = null;
+			
+			// default start and end tags to no tags
+			startLoc = -1;
+			endLoc = -1;
+			try
+			{
+				// find the start tag
+				startLoc = s.IndexOf("<" + rootNode + ">");
+
+				if (startLoc >= 0)
+				{
+					// find the closing end tag
+					endLoc = s.IndexOf("</" + rootNode + ">");
+
+
+					if (endLoc >= 0)
+					{
+						// found the end, so set the endLoc to the end of the tag
+						endLoc = endLoc + rootNode.Length + 3;
+
+						// extract the xml text from the received string 
+						string xmlStr = s.Substring(startLoc, endLoc - startLoc);
+
+						// remove everthing up to the end of this frame
+						s = s.Remove(0, endLoc);
+						XmlText = new XmlDocument();
+						// No resolver, so DTDs and external entities in the received text are not
+						// fetched.
+						XmlText.XmlResolver = null;
+						XmlText.LoadXml(xmlStr);
+					}
+				}
+			}
+			catch(Exception exception)
+			{
+				this.OnException(exception, 0);
+			}
+			return XmlText;
+		}
+
+		/// <summary>
+		/// XmlException is wrapped in TcpXmlServerException and other exceptions are rethrown, so a
+		/// malformed message throws out of the Receive handler; TCP_Server then swallows it in
+		/// OnReceive.
+		/// </summary>
+		private void OnException(Exception exception, int info)
+		{
+			if(exception as XmlException != null)
+			{
+                throw(new TcpXmlServerException("Exception in Xml Handling", exception));
+			}
+			else if(exception != null)
+				throw(exception);	
+		}
+
+		private void OnXmlReceive(object Sender, XmlDocument xmlDocument)
+		{
+			if (XmlReceive != null)
+				XmlReceive(Sender, xmlDocument);
+		}
+		#endregion
+
+
+		#region Public methods
+
+		/// <summary>
+		/// Starts off the server listener thread
+		/// </summary>
+		public void Open()
+		{
+			_server.Open();
+			// Set after Open, so it only governs clients accepted from then on.
+			_server.EncodingFormat = EncodingFormat.Unicode;
+		}
+
+		/// <summary>
+		/// Stops the server listener thread
+		/// </summary>
+		public void Close()
+		{
+			_server.Close();
+		}
+
+
+		/// <summary>
+		/// Returns an instance of a connected client
+		/// for the given ClientId
+		/// </summary>
+		/// <param name="ClientId"></param>
+		/// <returns></returns>
+		public TCP_Client GetClient(int ClientId)
+		{
+			TCP_Client client = null;
+			foreach (TCP_Client cli in _server.Clients)
+			{
+				if(cli.Tag == ClientId)
+				{
+					client = cli;
+					break;
+				}
+			}
+			return client;
+		}
+
+		#endregion
+	}
+}
