@@ -48,6 +48,7 @@ namespace LORRIVEX.Comms.Serial
 		private int _receiveBytesThreshold = 0;
 		private byte[] _startOfFrame = null;
 		private byte[] _endOfFrame = null;
+		private CommunicationError _lastError = null;
 
 		private uint _portNumber = 1;
 		private int _baudRate = 115200;
@@ -505,6 +506,10 @@ namespace LORRIVEX.Comms.Serial
                 _serialPort.RtsEnable = _rtsEnable;
                 _serialPort.StopBits = _stopBits;
                 _serialPort.WriteBufferSize = _writeBufferSize;
+                if (_receiveBytesThreshold > 0)
+                {
+                    _serialPort.ReceivedBytesThreshold = _receiveBytesThreshold;
+                }
 
                 // Removing before adding keeps a handler from being attached twice if Open runs
                 // again on the same port.
@@ -534,12 +539,16 @@ namespace LORRIVEX.Comms.Serial
                     OnConnected();
                     success = true;
                 }
+                else
+                {
+                    ReportError(new System.IO.IOException("Could not open port " + _serialPort.PortName + "."));
+                }
 
                 ApplicationLogger.LogDebug(string.Format("Port {0} open = "+success.ToString()+".", _portNumber));
             }
             catch (Exception er)
             {
-                ApplicationLogger.LogError("", er);
+                ReportError(er);
             }
             return success;
         }
@@ -593,7 +602,7 @@ namespace LORRIVEX.Comms.Serial
             }
             catch (Exception er)
             {
-                ApplicationLogger.LogError("", er);
+                ReportError(er);
             }
             ApplicationLogger.LogDebug(string.Format("Port {0} close.", _portNumber));
             return success;
@@ -615,18 +624,19 @@ namespace LORRIVEX.Comms.Serial
                 }
                 else
                 {
-                    ApplicationLogger.LogDebug("Tried to write to a closed port.");
+                    ReportError(new InvalidOperationException("Tried to write to a closed port."));
                 }
             }
             catch (System.IO.IOException e)
             {
-                // An IO error is taken as a lost device and reported as a disconnect.
-                ApplicationLogger.LogError("", e);
+                // An IO error is taken as a lost device and reported as a forcible disconnect.
+                ReportError(e);
+                OnForciblyDisconnected();
                 OnDisconnected();
             }
             catch (Exception e)
             {
-                ApplicationLogger.LogError("", e);
+                ReportError(e);
             }
             return success;
         }
@@ -645,17 +655,17 @@ namespace LORRIVEX.Comms.Serial
                     }
                     else
                     {
-                        ApplicationLogger.LogDebug("Tried to write to a closed port.");
+                        ReportError(new InvalidOperationException("Tried to write to a closed port."));
                     }
                 }
                 else
                 {
-                    ApplicationLogger.LogDebug("No data to write.");
+                    ReportError(new ArgumentException("No data to write."));
                 }
             }
             catch (Exception er)
             {
-                ApplicationLogger.LogError("", er);
+                ReportError(er);
             }
             return success;
         }
@@ -673,12 +683,12 @@ namespace LORRIVEX.Comms.Serial
                 }
                 else
                 {
-                    ApplicationLogger.LogDebug("Tried to read from a closed port.");
+                    ReportError(new InvalidOperationException("Tried to read from a closed port."));
                 }
             }
             catch (Exception er)
             {
-                ApplicationLogger.LogError("", er);
+                ReportError(er);
             }
             return success;
         }
@@ -730,7 +740,7 @@ namespace LORRIVEX.Comms.Serial
             catch (Exception er)
             {
                 buffer = new byte[0];
-                ApplicationLogger.LogError("", er);
+                ReportError(er);
             }
 
             return (totalBytesRead == bytesInPortBuffer);
@@ -749,18 +759,19 @@ namespace LORRIVEX.Comms.Serial
                 }
                 else
                 {
-                    ApplicationLogger.LogDebug("Tried to read from a closed port.");
+                    ReportError(new InvalidOperationException("Tried to read from a closed port."));
                 }
             }
             catch (Exception er)
             {
-                ApplicationLogger.LogError("", er);
+                ReportError(er);
             }
             return success;
         }
 
         /// <summary>
-        /// Always fails: it logs and returns false with an empty buffer.
+        /// Reads as ReadString(out string); with checkFrame the text must also begin with
+        /// StartOfFrame and end with EndOfFrame, both decoded in the port's encoding.
         /// </summary>
         public bool ReadString(out string buffer, bool checkFrame)
         {
@@ -768,8 +779,11 @@ namespace LORRIVEX.Comms.Serial
             buffer = "";
             try
             {
-                throw new Exception("Not implemented");
-
+                if (ReadString(out buffer))
+                {
+                    success = !checkFrame || (buffer.StartsWith(_serialPort.Encoding.GetString(StartOfFrame), StringComparison.Ordinal)
+                        && buffer.EndsWith(_serialPort.Encoding.GetString(EndOfFrame), StringComparison.Ordinal));
+                }
             }
             catch (Exception er)
             {
@@ -819,9 +833,23 @@ namespace LORRIVEX.Comms.Serial
             }
         }
 
+        /// <summary>
+        /// The cause of the last failed open, close, read or write; null until one failed.
+        /// </summary>
         public CommunicationError GetLastError()
         {
-            return null;
+            return _lastError;
+        }
+
+        /// <summary>
+        /// Logs the cause of a failed open, close, read or write, keeps it for GetLastError and
+        /// raises Error with it.
+        /// </summary>
+        private void ReportError(Exception er)
+        {
+            ApplicationLogger.LogError("", er);
+            _lastError = new CommunicationError(er.HResult, er.Message);
+            OnError(_lastError);
         }
 
         private void OnForciblyDisconnected()

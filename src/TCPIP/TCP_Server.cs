@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
-using LORRIVEX.Utils.Misc;
 using LORRIVEX.Logging;
 using System.Net;
 
@@ -272,13 +271,14 @@ namespace LORRIVEX.Comms.TCPIP
         }
 
         /// <summary>
-        /// Clients are closed first and the list cleared, then the listener is stopped.
+        /// Clients are closed first and the list cleared, then the listener is stopped. A closing
+        /// client prunes the list through its Disconnected event, so a copy is walked.
         /// </summary>
         public void Close()
         {
-            for (int i = 0; i < _tcpClients.Count; i++)
+            foreach (TCP_Client client in _tcpClients.ToArray())
             {
-                _tcpClients[i].Close();
+                client.Close();
             }
             
             _tcpClients.Clear();

@@ -74,23 +74,39 @@ namespace LORRIVEX.Comms.TCPIP
 		}
 
 		/// <summary>
-		/// Each Receive reads whatever text is buffered and parses at most one element from it;
-		/// receivedString is trimmed by GetXmlText but then dropped, so text after the first
-		/// element and a partial frame split across reads are both lost.
+		/// Each Receive reads the buffered text and raises XmlReceive for every complete element in
+		/// it, in order; a malformed one is dropped. Only the text that was used is taken out of the
+		/// client's buffer, so an element split across reads is completed by a later one.
 		/// </summary>
 		private void server_Receive(object Sender)
 		{
-			string receivedString = "";
-			(Sender as TCP_Client).ReadString(out receivedString);
+			TCP_Client client = (TCP_Client)Sender;
+			string receivedString = client.GetInBufferAsString();
+			int receivedLength = receivedString.Length;
 
-			XmlDocument TempXml;
-			string RootNode = FindRootNode(receivedString);
-			TempXml = GetXmlText(ref receivedString, RootNode);
-			
-			if(TempXml != null)
+			try
 			{
-				// A Xml text was found and was successfully read in as a xml document
-				OnXmlReceive(Sender,TempXml);
+				while (true)
+				{
+					XmlDocument TempXml;
+					try
+					{
+						TempXml = GetXmlText(ref receivedString, FindRootNode(receivedString));
+					}
+					catch (TcpXmlServerException)
+					{
+						// The malformed element is already cut from receivedString.
+						continue;
+					}
+					if (TempXml == null)
+						break;
+					// A Xml text was found and was successfully read in as a xml document
+					OnXmlReceive(Sender, TempXml);
+				}
+			}
+			finally
+			{
+				client.DeleteInBufferDataAsString(receivedLength - receivedString.Length);
 			}
 		}
 
@@ -99,10 +115,9 @@ namespace LORRIVEX.Comms.TCPIP
 		#region Private Methods
 
 		/// <summary>
-		/// Returns the text between the first '&lt;' and the first '&gt;', or "" when either is
-		/// missing or the '&gt;' comes first. Example: "xx&lt;Msg&gt;..." gives "Msg". A tag with
-		/// attributes such as "&lt;Msg a='1'&gt;" yields "Msg a='1'", which GetXmlText then looks
-		/// for as a closing tag.
+		/// Returns the element name between the first '&lt;' and the first '&gt;', or "" when either is
+		/// missing or the '&gt;' comes first, cut at the first white space so that attributes are
+		/// left out. Example: "xx&lt;Msg a='1'&gt;..." gives "Msg".
 		/// </summary>
 		private string FindRootNode(string s)
 		{
@@ -125,6 +140,7 @@ namespace LORRIVEX.Comms.TCPIP
 					{
 						// extract the root node token
 						rootNode = s.Substring(firstLessThanCharLocation + 1, firstGreaterThanCharLocation - firstLessThanCharLocation - 1);
+						rootNode = rootNode.Split(' ', '\t', '\r', '\n')[0];
 					}
 				}
 			}
@@ -132,7 +148,7 @@ namespace LORRIVEX.Comms.TCPIP
 		}
 
 		/// <summary>
-		/// Finds "&lt;root&gt;" and the first "&lt;/root&gt;" after it, parses that span, and
+		/// Finds the start tag "&lt;root" and the first "&lt;/root&gt;" after it, parses that span, and
 		/// removes everything up to the end of the closing tag from s. Returns null when either tag
 		/// is absent.
 		/// </summary>
@@ -147,12 +163,12 @@ namespace LORRIVEX.Comms.TCPIP
 			try
 			{
 				// find the start tag
-				startLoc = s.IndexOf("<" + rootNode + ">");
+				startLoc = s.IndexOf("<" + rootNode);
 
 				if (startLoc >= 0)
 				{
 					// find the closing end tag
-					endLoc = s.IndexOf("</" + rootNode + ">");
+					endLoc = s.IndexOf("</" + rootNode + ">", startLoc);
 
 
 					if (endLoc >= 0)

@@ -377,6 +377,8 @@ namespace LORRIVEX.Comms.USB
 
         private object[] _openCommandParameters = null;
 
+        private CommunicationError _lastError = null;
+
         public string DisplayAddress
         {
             get { return string.Empty; }
@@ -464,7 +466,7 @@ namespace LORRIVEX.Comms.USB
                 // Check if device is really inactive before we restart it
                 if (!_isInactive)
                 {
-                    _return = FT_SetBreakOn(_deviceHandle);
+                    _return = FT_RestartInTask(_deviceHandle);
 
                     // If restarting works, set the flag back
                     if (_return == FT_OK)
@@ -976,7 +978,7 @@ namespace LORRIVEX.Comms.USB
 
                 // Success here means the value kept from FT_Open is 0, the same value that ends
                 // the retry loop.
-                if (_deviceHandle == FT_OK)
+                if (Succeeded(_deviceHandle))
                 {
                     _isOpen = true;
                     this.Initialize();
@@ -1016,7 +1018,7 @@ namespace LORRIVEX.Comms.USB
                     _baudRate = baudRate;
 
                 // Any other error as FT_DEVICE_NOT_FOUND?
-                if (_return == FT_OK)
+                if (Succeeded(_return))
                 {
                     _isOpen = true;
                     Initialize();
@@ -1051,7 +1053,7 @@ namespace LORRIVEX.Comms.USB
             }
 
             // Any other error as FT_DEVICE_NOT_FOUND?
-            if (_return == FT_OK)
+            if (Succeeded(_return))
             {
                 _isOpen = true;
                 Initialize();
@@ -1107,7 +1109,9 @@ namespace LORRIVEX.Comms.USB
                 // exists whenever the device is open, because every successful open runs
                 // Initialize.
                 _incomingDataCheckingThread.Join();
-                _success = FT_Close(_deviceHandle) == FT_OK;
+                _success = Succeeded(FT_Close(_deviceHandle));
+                if (_success)
+                    this.OnDisconnected();
             }
 
             return _success;
@@ -1121,6 +1125,7 @@ namespace LORRIVEX.Comms.USB
             // The connection is closed before ConnectionLost is raised, so handlers already see
             // IsOpen as false.
             this.CloseInternal();
+            this.OnForciblyDisconnected();
             if (this.ConnectionLost != null)
                 this.ConnectionLost(this, EventArgs.Empty);
         }
@@ -1152,7 +1157,7 @@ namespace LORRIVEX.Comms.USB
                 {
                     // An empty string returns false without writing anything.
                     if (dataString != "")
-                        _success = this.Write(dataString, ref _charsWritten) == FT_OK;
+                        _success = Succeeded(this.Write(dataString, ref _charsWritten));
                 }
             }
             catch
@@ -1172,7 +1177,7 @@ namespace LORRIVEX.Comms.USB
                 {
                     if (IsOpen)
                     {
-                        _success = this.Write(Convert.ToUInt32(dataBytes.Length), dataBytes, ref _bytesWritten) == FT_OK;
+                        _success = Succeeded(this.Write(Convert.ToUInt32(dataBytes.Length), dataBytes, ref _bytesWritten));
                     }
                 }
             }
@@ -1193,7 +1198,7 @@ namespace LORRIVEX.Comms.USB
             {
                 if (IsOpen)
                 {
-                    if (this.Read(1, ref _buffer, ref _bytesRead) == FT_OK)
+                    if (Succeeded(this.Read(1, ref _buffer, ref _bytesRead)))
                     {
                         buffer = _buffer[0];
                         _success = true;
@@ -1221,7 +1226,7 @@ namespace LORRIVEX.Comms.USB
                     // this returns false.
                     buffer = new byte[this.BytesToRead];
 
-                    if (this.Read(Convert.ToUInt32(buffer.Length), ref buffer, ref _bytesRead) == FT_OK)
+                    if (Succeeded(this.Read(Convert.ToUInt32(buffer.Length), ref buffer, ref _bytesRead)))
                         _success = true;
                 }
             }
@@ -1259,8 +1264,9 @@ namespace LORRIVEX.Comms.USB
 
             try
             {
-                // This overload always returns false with an empty string.
-                throw new Exception("Not implemented");
+                // The frame bytes are decoded as UTF-8, as the text is.
+                if (this.ReadString(out buffer))
+                    _success = !checkFrame || (buffer.StartsWith(Encoding.UTF8.GetString(this.StartOfFrame), StringComparison.Ordinal) && buffer.EndsWith(Encoding.UTF8.GetString(this.EndOfFrame), StringComparison.Ordinal));
             }
             catch
             { }
@@ -1300,10 +1306,24 @@ namespace LORRIVEX.Comms.USB
         }
         public CommunicationError GetLastError()
         {
-            // Always null; no error is recorded by this class.
-            return null;
+            // Null until a call has failed.
+            return _lastError;
         }
         #endregion
+
+        /// <summary>
+        /// Records a failing D2XX status of an open, close, read or write for GetLastError and
+        /// raises Error with it. Returns true for FT_OK.
+        /// </summary>
+        private bool Succeeded(UInt32 status)
+        {
+            if (status != FT_OK)
+            {
+                _lastError = new CommunicationError(Convert.ToInt32(status), "D2XX status " + status);
+                this.OnError(_lastError);
+            }
+            return status == FT_OK;
+        }
 
         private void OnConnect(object client, ref bool accept)
         {
@@ -1386,6 +1406,10 @@ namespace LORRIVEX.Comms.USB
             // Registers with the notification service so removal and return of the device reach
             // NotifyUsbDeviceRemoved and NotifyUsbDeviceAdded.
             USB.DeviceNotificationService.AddDevice(this);
+
+            bool accept = true;
+            this.OnConnect(null, ref accept);
+            this.OnConnected();
         }
 
         void CheckForIncomingData()
@@ -1403,11 +1427,11 @@ namespace LORRIVEX.Comms.USB
                 {
                     if (this.GetStatus(ref _incomingBufferCount, ref _outgoingBufferCount, ref _eventStatus) == FT_OK)
                     {
-                        // An event fires only when the receive count grows since the last poll.
-                        // Example: a poll sees 10 bytes after a previous 10, so no event. The
-                        // reader then drains to 4, still no event, and 4 is stored. A later poll
-                        // sees 6, so the event fires.
-                        if (_incomingBufferCount > _lastBufferCount)
+                        // An event fires only when the receive count grows since the last poll and
+                        // reaches ReceivedBytesThreshold. Example: a poll sees 10 bytes after a
+                        // previous 10, so no event. The reader then drains to 4, still no event,
+                        // and 4 is stored. A later poll sees 6, so the event fires.
+                        if (_incomingBufferCount > _lastBufferCount && _incomingBufferCount >= _receiveBytesThreshold)
                             this.OnDataReceived();
 
                         _lastBufferCount = _incomingBufferCount;
