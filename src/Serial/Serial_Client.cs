@@ -508,7 +508,15 @@ namespace LORRIVEX.Comms.Serial
                 _serialPort.WriteBufferSize = _writeBufferSize;
                 if (_receiveBytesThreshold > 0)
                 {
-                    _serialPort.ReceivedBytesThreshold = _receiveBytesThreshold;
+                    try
+                    {
+                        _serialPort.ReceivedBytesThreshold = _receiveBytesThreshold;
+                    }
+                    catch (NotImplementedException er)
+                    {
+                        // Mono's SerialPort does not take a threshold; it raises no DataReceived.
+                        ApplicationLogger.LogError("", er);
+                    }
                 }
 
                 // Removing before adding keeps a handler from being attached twice if Open runs
