@@ -79,126 +79,74 @@ DWORD FT_Close(DWORD handle)
     return handle == 0 ? FT_OK : FT_INVALID_HANDLE;
 }
 
-DWORD FT_Read(DWORD handle, unsigned char *buffer, DWORD toRead, DWORD *read)
-{
-    if (handle != 0)
-        return FT_INVALID_HANDLE;
-    pthread_mutex_lock(&lock);
+/* A call on the device: checks the handle, then runs its body under the lock and answers FT_OK. */
+#define DEVICE_CALL(name, params, ...) \
+    DWORD name params \
+    { \
+        if (handle != 0) \
+            return FT_INVALID_HANDLE; \
+        pthread_mutex_lock(&lock); \
+        __VA_ARGS__; \
+        pthread_mutex_unlock(&lock); \
+        return FT_OK; \
+    }
+
+DEVICE_CALL(FT_Read, (DWORD handle, unsigned char *buffer, DWORD toRead, DWORD *read),
     if (toRead > rx_count)
         toRead = rx_count;
     memcpy(buffer, rx, toRead);
     memmove(rx, rx + toRead, rx_count - toRead);
     rx_count -= toRead;
-    *read = toRead;
-    pthread_mutex_unlock(&lock);
-    return FT_OK;
-}
+    *read = toRead)
 
-DWORD FT_Write(DWORD handle, const unsigned char *buffer, DWORD toWrite, DWORD *written)
-{
-    if (handle != 0)
-        return FT_INVALID_HANDLE;
-    pthread_mutex_lock(&lock);
+DEVICE_CALL(FT_Write, (DWORD handle, const unsigned char *buffer, DWORD toWrite, DWORD *written),
     if (input_stopped)
         *written = append(held, &held_count, buffer, toWrite);
     else
-        *written = append(rx, &rx_count, buffer, toWrite);
-    pthread_mutex_unlock(&lock);
-    return FT_OK;
-}
+        *written = append(rx, &rx_count, buffer, toWrite))
 
-DWORD FT_Purge(DWORD handle, DWORD mask)
-{
-    if (handle != 0)
-        return FT_INVALID_HANDLE;
-    pthread_mutex_lock(&lock);
+DEVICE_CALL(FT_Purge, (DWORD handle, DWORD mask),
     if (mask & FT_PURGE_RX)
         rx_count = 0;
     if (mask & FT_PURGE_TX)
-        held_count = 0;
-    pthread_mutex_unlock(&lock);
-    return FT_OK;
-}
+        held_count = 0)
 
 DWORD FT_ResetDevice(DWORD handle)
 {
     return FT_Purge(handle, FT_PURGE_RX | FT_PURGE_TX);
 }
 
-DWORD FT_GetQueueStatus(DWORD handle, DWORD *rxCount)
-{
-    if (handle != 0)
-        return FT_INVALID_HANDLE;
-    pthread_mutex_lock(&lock);
-    *rxCount = rx_count;
-    pthread_mutex_unlock(&lock);
-    return FT_OK;
-}
-
-DWORD FT_GetStatus(DWORD handle, DWORD *rxCount, DWORD *txCount, DWORD *eventStatus)
-{
-    if (handle != 0)
-        return FT_INVALID_HANDLE;
-    pthread_mutex_lock(&lock);
-    *rxCount = rx_count;
-    *txCount = held_count;
-    *eventStatus = 0;
-    pthread_mutex_unlock(&lock);
-    return FT_OK;
-}
-
-DWORD FT_StopInTask(DWORD handle)
-{
-    if (handle != 0)
-        return FT_INVALID_HANDLE;
-    pthread_mutex_lock(&lock);
-    input_stopped = 1;
-    pthread_mutex_unlock(&lock);
-    return FT_OK;
-}
-
-DWORD FT_RestartInTask(DWORD handle)
-{
-    if (handle != 0)
-        return FT_INVALID_HANDLE;
-    pthread_mutex_lock(&lock);
+/* Bytes held while input is stopped are reported as the transmit queue. */
+DEVICE_CALL(FT_GetQueueStatus, (DWORD handle, DWORD *rxCount), *rxCount = rx_count)
+DEVICE_CALL(FT_GetStatus, (DWORD handle, DWORD *rxCount, DWORD *txCount, DWORD *eventStatus),
+    *rxCount = rx_count; *txCount = held_count; *eventStatus = 0)
+DEVICE_CALL(FT_StopInTask, (DWORD handle), input_stopped = 1)
+DEVICE_CALL(FT_RestartInTask, (DWORD handle),
     input_stopped = 0;
     append(rx, &rx_count, held, held_count);
-    held_count = 0;
-    pthread_mutex_unlock(&lock);
-    return FT_OK;
-}
+    held_count = 0)
+DEVICE_CALL(FT_GetModemStatus, (DWORD handle, DWORD *modemStatus),
+    *modemStatus = (rts ? MODEM_CTS : 0) | (dtr ? MODEM_DSR : 0))
 
-DWORD FT_GetModemStatus(DWORD handle, DWORD *modemStatus)
-{
-    if (handle != 0)
-        return FT_INVALID_HANDLE;
-    *modemStatus = (rts ? MODEM_CTS : 0) | (dtr ? MODEM_DSR : 0);
-    return FT_OK;
-}
-
-/* Settings: each keeps its value and answers FT_OK for the device. */
-#define SETTER(name, params, body) \
-    DWORD name params { if (handle != 0) return FT_INVALID_HANDLE; body; return FT_OK; }
-
-SETTER(FT_SetRts, (DWORD handle), rts = 1)
-SETTER(FT_ClrRts, (DWORD handle), rts = 0)
-SETTER(FT_SetDtr, (DWORD handle), dtr = 1)
-SETTER(FT_ClrDtr, (DWORD handle), dtr = 0)
-SETTER(FT_SetBreakOn, (DWORD handle), brk = 1)
-SETTER(FT_SetBreakOff, (DWORD handle), brk = 0)
-SETTER(FT_SetBaudRate, (DWORD handle, DWORD rate), baud_rate = rate)
-SETTER(FT_SetDivisor, (DWORD handle, unsigned short value), divisor = value)
-SETTER(FT_SetDataCharacteristics, (DWORD handle, unsigned char bits, unsigned char stop, unsigned char par),
-       word_length = bits; stop_bits = stop; parity = par)
-SETTER(FT_SetFlowControl, (DWORD handle, unsigned short flow, unsigned char on, unsigned char off),
-       flow_control = flow; xon = on; xoff = off)
-SETTER(FT_SetChars, (DWORD handle, unsigned char ev, unsigned char evEnd, unsigned char err, unsigned char errEnd),
-       event_char = ev; event_char_end = evEnd; error_char = err; error_char_end = errEnd)
-SETTER(FT_SetTimeouts, (DWORD handle, DWORD readMs, DWORD writeMs), read_timeout = readMs; write_timeout = writeMs)
-SETTER(FT_SetResetPipeRetryCount, (DWORD handle, DWORD count), retry_count = count)
-SETTER(FT_ResetPort, (DWORD handle), )
-SETTER(FT_CyclePort, (DWORD handle), )
+/* Settings keep their values. */
+DEVICE_CALL(FT_SetRts, (DWORD handle), rts = 1)
+DEVICE_CALL(FT_ClrRts, (DWORD handle), rts = 0)
+DEVICE_CALL(FT_SetDtr, (DWORD handle), dtr = 1)
+DEVICE_CALL(FT_ClrDtr, (DWORD handle), dtr = 0)
+DEVICE_CALL(FT_SetBreakOn, (DWORD handle), brk = 1)
+DEVICE_CALL(FT_SetBreakOff, (DWORD handle), brk = 0)
+DEVICE_CALL(FT_SetBaudRate, (DWORD handle, DWORD rate), baud_rate = rate)
+DEVICE_CALL(FT_SetDivisor, (DWORD handle, unsigned short value), divisor = value)
+DEVICE_CALL(FT_SetDataCharacteristics, (DWORD handle, unsigned char bits, unsigned char stop, unsigned char par),
+    word_length = bits; stop_bits = stop; parity = par)
+DEVICE_CALL(FT_SetFlowControl, (DWORD handle, unsigned short flow, unsigned char on, unsigned char off),
+    flow_control = flow; xon = on; xoff = off)
+DEVICE_CALL(FT_SetChars, (DWORD handle, unsigned char ev, unsigned char evEnd, unsigned char err, unsigned char errEnd),
+    event_char = ev; event_char_end = evEnd; error_char = err; error_char_end = errEnd)
+DEVICE_CALL(FT_SetTimeouts, (DWORD handle, DWORD readMs, DWORD writeMs), read_timeout = readMs; write_timeout = writeMs)
+DEVICE_CALL(FT_SetResetPipeRetryCount, (DWORD handle, DWORD count), retry_count = count)
+DEVICE_CALL(FT_ResetPort, (DWORD handle), )
+DEVICE_CALL(FT_CyclePort, (DWORD handle), )
 
 DWORD FT_GetDeviceInfo(DWORD handle, DWORD *type, DWORD *id, char *serial, char *description, void *dummy)
 {
@@ -225,15 +173,8 @@ DWORD FT_EE_UAWrite(DWORD handle, const unsigned char *data, DWORD length)
     return FT_OK;
 }
 
-DWORD FT_EE_UARead(DWORD handle, unsigned char *data, DWORD length, DWORD *read)
-{
-    if (handle != 0)
-        return FT_INVALID_HANDLE;
-    pthread_mutex_lock(&lock);
+DEVICE_CALL(FT_EE_UARead, (DWORD handle, unsigned char *data, DWORD length, DWORD *read),
     if (length > eeprom_count)
         length = eeprom_count;
     memcpy(data, eeprom, length);
-    *read = length;
-    pthread_mutex_unlock(&lock);
-    return FT_OK;
-}
+    *read = length)
