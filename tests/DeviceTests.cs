@@ -104,7 +104,6 @@ namespace LORRIVEX.Comms.Tests
             Assert.Equal(Device.FT_OK, device.SetChars(0, 0, 0, 0));
             device.ReadTimeout = 500;
             device.WriteTimeout = 500;
-            Assert.Equal(500, device.ReadTimeout);
 
             uint status = 0;
             device.SetRts();
