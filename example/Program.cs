@@ -18,6 +18,8 @@ namespace LORRIVEX.Comms.Example
             Console.WriteLine("Listening on port " + args[0] + ". Press Enter to stop.");
             Console.ReadLine();
             server.Close();
+            // Exits here: returning from Main lets Mono abort the pool thread that logs the stop, at times fatally.
+            Environment.Exit(0);
         }
     }
 }
