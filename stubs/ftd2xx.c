@@ -3,8 +3,9 @@
  * It is not the driver: it stands for one attached device with a loopback plug, so that
  * LORRIVEX.Comms.USB.Device can run without hardware. Bytes written are queued for reading
  * (held while input is stopped), RTS reads back as CTS and DTR as DSR, the EEPROM user area
- * keeps what was written, and settings calls keep their values. Handle 0 is the device.
- * Only the functions that Device calls are exported, in the forms that Device declares.
+ * keeps what was written, and settings calls keep their values. The device is index 0 and its
+ * handle is DEVICE_HANDLE. Only the functions that Device calls are exported, in D2XX's forms
+ * with 32-bit handles.
  */
 #include <pthread.h>
 #include <string.h>
@@ -16,7 +17,6 @@
 
 #define FT_OPEN_BY_SERIAL_NUMBER 1
 #define FT_OPEN_BY_DESCRIPTION 2
-#define FT_OPEN_BY_LOCATION 4
 
 #define FT_PURGE_RX 1
 #define FT_PURGE_TX 2
@@ -28,6 +28,7 @@
 #define DEVICE_DESCRIPTION "USB Loopback"
 #define DEVICE_TYPE 0u               /* FT_DEVICE_BM */
 #define DEVICE_ID 0x04036001u        /* vendor 0403, product 6001 */
+#define DEVICE_HANDLE 0x1001u
 
 #define QUEUE_SIZE 65536
 #define EEPROM_UA_SIZE 64
@@ -57,33 +58,32 @@ static DWORD append(unsigned char *queue, DWORD *count, const unsigned char *dat
     return length;
 }
 
-DWORD FT_Open(void)
+DWORD FT_Open(int index, DWORD *handle)
 {
-    return FT_OK; /* the caller keeps this as the handle */
+    if (index != 0)
+        return FT_DEVICE_NOT_FOUND;
+    *handle = DEVICE_HANDLE;
+    return FT_OK;
 }
 
 DWORD FT_OpenEx(const char *arg, DWORD flags, DWORD *handle)
 {
     if ((flags == FT_OPEN_BY_SERIAL_NUMBER && strcmp(arg, DEVICE_SERIAL) == 0)
-        || (flags == FT_OPEN_BY_DESCRIPTION && strcmp(arg, DEVICE_DESCRIPTION) == 0)
-        || (flags == FT_OPEN_BY_LOCATION && arg[0] == 0))
-    {
-        *handle = 0;
-        return FT_OK;
-    }
+        || (flags == FT_OPEN_BY_DESCRIPTION && strcmp(arg, DEVICE_DESCRIPTION) == 0))
+        return FT_Open(0, handle);
     return FT_DEVICE_NOT_FOUND;
 }
 
 DWORD FT_Close(DWORD handle)
 {
-    return handle == 0 ? FT_OK : FT_INVALID_HANDLE;
+    return handle == DEVICE_HANDLE ? FT_OK : FT_INVALID_HANDLE;
 }
 
 /* A call on the device: checks the handle, then runs its body under the lock and answers FT_OK. */
 #define DEVICE_CALL(name, params, ...) \
     DWORD name params \
     { \
-        if (handle != 0) \
+        if (handle != DEVICE_HANDLE) \
             return FT_INVALID_HANDLE; \
         pthread_mutex_lock(&lock); \
         __VA_ARGS__; \
@@ -151,7 +151,7 @@ DEVICE_CALL(FT_CyclePort, (DWORD handle), )
 DWORD FT_GetDeviceInfo(DWORD handle, DWORD *type, DWORD *id, char *serial, char *description, void *dummy)
 {
     (void)dummy;
-    if (handle != 0)
+    if (handle != DEVICE_HANDLE)
         return FT_INVALID_HANDLE;
     *type = DEVICE_TYPE;
     *id = DEVICE_ID;
@@ -162,7 +162,7 @@ DWORD FT_GetDeviceInfo(DWORD handle, DWORD *type, DWORD *id, char *serial, char 
 
 DWORD FT_EE_UAWrite(DWORD handle, const unsigned char *data, DWORD length)
 {
-    if (handle != 0)
+    if (handle != DEVICE_HANDLE)
         return FT_INVALID_HANDLE;
     if (length > EEPROM_UA_SIZE)
         return FT_INVALID_PARAMETER;

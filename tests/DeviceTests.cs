@@ -66,6 +66,30 @@ namespace LORRIVEX.Comms.Tests
         }
 
         [Fact]
+        public void Read_GathersBytesThatArriveInSeveralChunks()
+        {
+            var device = Opened();
+            device.Write("abc");
+            new System.Threading.Thread(() => { System.Threading.Thread.Sleep(200); device.Write("def"); }).Start();
+            var data = new byte[6];
+            uint read = 0;
+            Assert.Equal(Device.FT_OK, device.Read(6, ref data, ref read));
+            Assert.Equal(6u, read);
+            Assert.Equal("abcdef", Encoding.ASCII.GetString(data));
+            device.Close();
+        }
+
+        [Fact]
+        public void Close_FromADataReceivedHandler_Returns()
+        {
+            var device = Opened();
+            bool closed = false;
+            device.DataReceived += sender => closed = device.Close();
+            device.Write("x");
+            Assert.True(Wait.Until(() => closed));
+        }
+
+        [Fact]
         public void Purges_EmptyTheQueuesThatStatusShows()
         {
             var device = Opened();

@@ -196,6 +196,18 @@ namespace LORRIVEX.Comms.Tests
         }
 
         [Fact]
+        public void SafeSerialPort_Dispose_LeavesTheOtherComponentsOfItsContainer()
+        {
+            var container = new System.ComponentModel.Container();
+            var sibling = new System.ComponentModel.Component();
+            bool siblingDisposed = false;
+            sibling.Disposed += (s, e) => siblingDisposed = true;
+            container.Add(sibling);
+            new SafeSerialPort(container).Dispose();
+            Assert.False(siblingDisposed);
+        }
+
+        [Fact]
         public void GetLastError_KeepsTheCauseOfAFailure_AndErrorCarriesIt()
         {
             var client = new Serial_Client { PortNumber = 99 };
@@ -204,7 +216,8 @@ namespace LORRIVEX.Comms.Tests
             Assert.Null(client.GetLastError());
 
             Assert.False(client.Open());
-            Assert.Contains("COM99", client.GetLastError().Text);
+            // Mono's SerialPort opens a port name as a path.
+            Assert.Equal("No such file or directory", client.GetLastError().Text);
             Assert.Same(client.GetLastError(), raised);
 
             using (var line = new SerialLine())

@@ -110,10 +110,30 @@ namespace LORRIVEX.Comms.Tests
         }
 
         [Fact]
+        public void Client_DeleteInBufferDataAsString_TakesWholeUtf8Characters()
+        {
+            int port = FreePort();
+            var server = new TCP_Server(port) { EncodingFormat = EncodingFormat.UTF8 };
+            TCP_Client served = null;
+            server.Receive += sender => served = (TCP_Client)sender;
+            server.Open();
+            using (var client = Connect(port))
+            {
+                client.GetStream().Write(Encoding.UTF8.GetBytes("äöb"), 0, 5);
+                Assert.True(Wait.Until(() => served != null && served.GetInBuffer().Length == 5));
+                served.DeleteInBufferDataAsString(2);
+                Assert.Equal("b", served.GetInBufferAsString());
+            }
+            server.Close();
+        }
+
+        [Fact]
         public void Server_ClientThatClosesItsSide_IsForciblyDisconnectedAndLeavesClients()
         {
             int port = FreePort();
             var server = new TCP_Server(port);
+            TCP_Client served = null;
+            server.Connected += c => served = c;
             var events = new List<string>();
             server.ClientForciblyDisconneted += (s, e) => events.Add("Forcibly");
             server.ClientDisconneted += (s, e) => events.Add("Disconnected");
@@ -125,6 +145,7 @@ namespace LORRIVEX.Comms.Tests
             Assert.True(Wait.Until(() => events.Count == 2));
             Assert.Equal(new[] { "Forcibly", "Disconnected" }, events);
             Assert.Empty(server.Clients);
+            Assert.Throws<System.IO.IOException>(() => served.Write("lost"));
             server.Close();
         }
 
@@ -164,8 +185,10 @@ namespace LORRIVEX.Comms.Tests
                 Assert.True(Wait.Until(() => roots.Count == 3));
                 Send(client, "<Bad>&</Bad><C>4</C>");
                 Assert.True(Wait.Until(() => roots.Count == 4));
+                Send(client, "<?xml version=\"1.0\"?><D>5</D>");
+                Assert.True(Wait.Until(() => roots.Count == 5));
             }
-            Assert.Equal(new[] { "A:1", "B:2", "Msg:3", "C:4" }, roots);
+            Assert.Equal(new[] { "A:1", "B:2", "Msg:3", "C:4", "D:5" }, roots);
             server.Close();
         }
 

@@ -73,5 +73,22 @@ namespace LORRIVEX.Comms.Tests
             GC.KeepAlive(stillOpen);
             GC.KeepAlive(lost);
         }
+
+        [Fact]
+        public void DevicesRegisteringAtOnce_AreAllReached()
+        {
+            var devices = new Device[2000];
+            int recovered = 0;
+            for (int i = 0; i < devices.Length; i++)
+            {
+                devices[i] = new Device();
+                devices[i].ConnectionRecovered += (s, e) => System.Threading.Interlocked.Increment(ref recovered);
+            }
+            System.Threading.Tasks.Parallel.ForEach(devices, DeviceNotificationService.AddDevice);
+            USBNotificationService.UsbDeviceAdded(null, EventArgs.Empty);
+            foreach (var device in devices)
+                DeviceNotificationService.RemoveDevice(device);
+            Assert.Equal(devices.Length, recovered);
+        }
     }
 }

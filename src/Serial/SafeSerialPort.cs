@@ -34,6 +34,7 @@ namespace LORRIVEX.Comms.Serial
 			catch (Exception e)
 			{
 				ApplicationLogger.LogError("Could not open serial port: ", e);
+				throw;
 			}
 		}
 
@@ -51,9 +52,10 @@ namespace LORRIVEX.Comms.Serial
 		/// <param name="disposing">true to release both managed and unmanaged resources; false to release only unmanaged resources.</param>
 		protected override void Dispose(bool disposing)
 		{
+			// Only this port leaves the container; the other components in it stay.
 			if (disposing && _container != null)
 			{
-				_container.Dispose();
+				_container.Remove(this);
 			}
 
 			try

@@ -547,10 +547,6 @@ namespace LORRIVEX.Comms.Serial
                     OnConnected();
                     success = true;
                 }
-                else
-                {
-                    ReportError(new System.IO.IOException("Could not open port " + _serialPort.PortName + "."));
-                }
 
                 ApplicationLogger.LogDebug(string.Format("Port {0} open = "+success.ToString()+".", _portNumber));
             }

@@ -262,21 +262,24 @@ namespace LORRIVEX.Comms.TCPIP
         {
             try
             {
-                // Sends only while a socket exists and is connected; otherwise the data is dropped
-                // without an error. Any exception, including no TcpClient being assigned, is
-                // logged and not rethrown.
+                // Sends only while a socket exists and is connected; otherwise the write fails.
+                // Any exception, including no TcpClient being assigned, is logged and rethrown,
+                // so lost data is never taken as sent.
                 if (_tcpClient.Client != null)
                 {
                     if (_tcpClient.Client.Connected == true)
                     {
                         NetworkStream networkStream = _tcpClient.GetStream();
                         networkStream.Write(outData, 0, length);
+                        return;
                     }
                 }
+                throw new System.IO.IOException("The client is not connected.");
             }
             catch (Exception ex)
             {
                 ApplicationLogger.LogError("", ex);
+                throw;
             }
         }
 
@@ -333,21 +336,19 @@ namespace LORRIVEX.Comms.TCPIP
                         bytesToDelete = charsToDelete * 2;
                         break;
                     case EncodingFormat.UTF7:
-                        bytesToDelete = charsToDelete;
-                        break;
                     case EncodingFormat.UTF8:
-                        bytesToDelete = charsToDelete;
-                        break;
                     case EncodingFormat.UTF32:
-                        bytesToDelete = charsToDelete * 4;
+                        // A character takes a varying number of bytes, so the first chars are
+                        // encoded again to count them.
+                        bytesToDelete = GetBytes(GetInBufferAsString().Substring(0, charsToDelete)).Length;
                         break;
                     case EncodingFormat.ASCII:
                         bytesToDelete = charsToDelete;
                         break;
                 } //switch
 
-                // A byte count outside the buffer is ignored by DeleteInBufferData, so an
-                // over-long request removes nothing.
+                // A count outside the buffer is ignored or fails here, so an over-long request
+                // removes nothing.
                 this.DeleteInBufferData(bytesToDelete);
             }
             catch (Exception ex)

@@ -25,12 +25,12 @@ namespace LORRIVEX.Comms.TCPIP
         }
 
         /// <summary>
-        /// The live list, not a copy; it is also changed on accept and disconnect callbacks, so
-        /// callers enumerating it can race those changes.
+        /// A copy of the list, taken under its lock; the list itself is changed on accept and
+        /// disconnect callbacks.
         /// </summary>
         public List<TCP_Client> Clients
         {
-            get { return _tcpClients; }
+            get { lock (_threadSemaphore) return new List<TCP_Client>(_tcpClients); }
         }
 
         public int Port
@@ -204,28 +204,28 @@ namespace LORRIVEX.Comms.TCPIP
 
         /// <summary>
         /// Runs once per accepted socket; the finally block re-arms the accept so one failing
-        /// client does not stop the server listening. An exception from EndAcceptTcpClient skips
-        /// that re-arm, and accepting then stops.
+        /// client or failed accept does not stop the server listening. Once the listener is
+        /// stopped, the re-arm throws and is logged.
         /// </summary>
         private void TcpClientConnectCallback(IAsyncResult ar)
         {
             try
             {
-                TcpClient newClient = _tcpServer.EndAcceptTcpClient(ar);
-                bool accept = false;
-                TCP_Client tcpServerClient = new TCP_Client(newClient);
-                tcpServerClient.EncodingFormat = _encodingFormat;
-
                 try
                 {
+                    TcpClient newClient = _tcpServer.EndAcceptTcpClient(ar);
+                    bool accept = false;
+                    TCP_Client tcpServerClient = new TCP_Client(newClient);
+                    tcpServerClient.EncodingFormat = _encodingFormat;
+
                     OnConnect(tcpServerClient, ref accept);
 
 
                     if (accept)
                     {
                         this.CleanUpClients();
-                        // Added under no lock, while CleanUpClients removes under one.
-                        _tcpClients.Add(tcpServerClient);
+                        lock (_threadSemaphore)
+                            _tcpClients.Add(tcpServerClient);
                         tcpServerClient.DataReceived += new DataReceivedEventHandler(tcpServerClient_Receive);
                         tcpServerClient.Disconnected += new DisconnectedEventHandler(Client_Disconnect);
                         tcpServerClient.ForciblyDisconnected += new DisconnectedEventHandler(Client_ForciblyDisconnect);
@@ -239,10 +239,17 @@ namespace LORRIVEX.Comms.TCPIP
                     else
                     {
                         // The rejected client is sent this marker, and the 250 ms pause gives the
-                        // write time to go out before the socket is closed.
-                        tcpServerClient.Write("-NOTALLOWED>");
-                        System.Threading.Thread.Sleep(250);
-                        tcpServerClient.Close();
+                        // write time to go out before the socket is closed, as it is when the
+                        // write fails.
+                        try
+                        {
+                            tcpServerClient.Write("-NOTALLOWED>");
+                            System.Threading.Thread.Sleep(250);
+                        }
+                        finally
+                        {
+                            tcpServerClient.Close();
+                        }
                     }
                 }
                 finally
@@ -276,12 +283,13 @@ namespace LORRIVEX.Comms.TCPIP
         /// </summary>
         public void Close()
         {
-            foreach (TCP_Client client in _tcpClients.ToArray())
+            foreach (TCP_Client client in Clients)
             {
                 client.Close();
             }
             
-            _tcpClients.Clear();
+            lock (_threadSemaphore)
+                _tcpClients.Clear();
             
             if(_tcpServer != null)
                 _tcpServer.Stop();

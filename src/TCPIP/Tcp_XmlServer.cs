@@ -115,9 +115,9 @@ namespace LORRIVEX.Comms.TCPIP
 		#region Private Methods
 
 		/// <summary>
-		/// Returns the element name between the first '&lt;' and the first '&gt;', or "" when either is
-		/// missing or the '&gt;' comes first, cut at the first white space so that attributes are
-		/// left out. Example: "xx&lt;Msg a='1'&gt;..." gives "Msg".
+		/// Returns the element name between the first '&lt;' that opens no declaration ("&lt;?...?&gt;")
+		/// and the next '&gt;', or "" when either is missing, cut at the first white space so that
+		/// attributes are left out. Example: "xx&lt;?xml version='1.0'?&gt;&lt;Msg a='1'&gt;..." gives "Msg".
 		/// </summary>
 		private string FindRootNode(string s)
 		{
@@ -128,11 +128,14 @@ namespace LORRIVEX.Comms.TCPIP
 
 			// find the first occurance of '<'
 			firstLessThanCharLocation = s.IndexOf('<');
+			// skip a declaration such as "<?xml version='1.0'?>"
+			while (firstLessThanCharLocation >= 0 && firstLessThanCharLocation + 1 < s.Length && s[firstLessThanCharLocation + 1] == '?')
+				firstLessThanCharLocation = s.IndexOf('<', firstLessThanCharLocation + 1);
 
 			if (firstLessThanCharLocation >= 0)
 			{
 				// found a '<'
-				firstGreaterThanCharLocation = s.IndexOf('>');
+				firstGreaterThanCharLocation = s.IndexOf('>', firstLessThanCharLocation);
 
 				if (firstGreaterThanCharLocation >= 0)
 				{

@@ -101,7 +101,8 @@ namespace LORRIVEX.Comms.USB
         #endregion
         #region Timeout
         /// <summary>
-        /// Timeouts are in milliseconds. Initialize applies these defaults on every open.
+        /// Timeouts are in milliseconds. These hold until ReadTimeout or WriteTimeout is set, and
+        /// Initialize applies the held values on every open.
         /// </summary>
         public const UInt32 FT_DEFAULT_RX_TIMEOUT = 2000;
         public const UInt32 FT_DEFAULT_TX_TIMEOUT = 2000;
@@ -936,7 +937,12 @@ namespace LORRIVEX.Comms.USB
                 // Try to read as long as the timeout time passed
                 while ((_diff.TotalMilliseconds < _readTimeout) && (bytesRead < bytesToRead))
                 {
-                    _return = FT_Read(_deviceHandle, data, bytesToRead, ref bytesRead);
+                    // Each call reads only what is still missing and adds it behind what came before.
+                    Byte[] _chunk = new Byte[bytesToRead - bytesRead];
+                    UInt32 _chunkRead = 0;
+                    _return = FT_Read(_deviceHandle, _chunk, bytesToRead - bytesRead, ref _chunkRead);
+                    Array.Copy(_chunk, 0, data, bytesRead, _chunkRead);
+                    bytesRead += _chunkRead;
 
                     // In error case wait some time
                     if (_return != FT_OK)
@@ -964,21 +970,21 @@ namespace LORRIVEX.Comms.USB
         {
             if (!_isOpen)
             {
-                // The open is tried up to three times, one second apart. It stops at the first
-                // attempt that returns 0.
+                UInt32 _return = FT_OK;
+
+                // The first device, index 0, is opened. The open is tried up to three times, one
+                // second apart. It stops at the first attempt that returns FT_OK.
                 for (int i = 0; i < 3; i++)
                 {
-                    _deviceHandle = FT_Open();
+                    _return = FT_Open(0, ref _deviceHandle);
 
-                    if (_deviceHandle == 0)
+                    if (_return == FT_OK)
                         break;
                     else
                         System.Threading.Thread.Sleep(1000);
                 }
 
-                // Success here means the value kept from FT_Open is 0, the same value that ends
-                // the retry loop.
-                if (Succeeded(_deviceHandle))
+                if (Succeeded(_return))
                 {
                     _isOpen = true;
                     this.Initialize();
@@ -1015,7 +1021,7 @@ namespace LORRIVEX.Comms.USB
 
                 // Has baudrate been set?
                 if (baudRate != 0)
-                    _baudRate = baudRate;
+                    this.BaudRate = baudRate;
 
                 // Any other error as FT_DEVICE_NOT_FOUND?
                 if (Succeeded(_return))
@@ -1039,12 +1045,14 @@ namespace LORRIVEX.Comms.USB
         {
             UInt32 _return = FT_OK;
 
+            // Already open?
+            if (_isOpen)
+                return _return;
+
             // Open retry loop
             for (int i = 0; i < 5; i++)
             {
-                // The index is sent as a one-byte array with the location flag. This overload does
-                // not check IsOpen before opening.
-                _return = FT_OpenEx(new Byte[] { deviceIndex }, FT_OPEN_BY_LOCATION, ref _deviceHandle);
+                _return = FT_Open(deviceIndex, ref _deviceHandle);
 
                 if (_return == FT_OK)
                     break;
@@ -1107,8 +1115,10 @@ namespace LORRIVEX.Comms.USB
                 // IsOpen is cleared before the join because the polling thread loops only while it
                 // is true. Clearing it afterwards would make the join wait forever. The thread
                 // exists whenever the device is open, because every successful open runs
-                // Initialize.
-                _incomingDataCheckingThread.Join();
+                // Initialize. A close from a DataReceived handler runs on that thread, which ends
+                // on its own once the handler returns.
+                if (_incomingDataCheckingThread != Thread.CurrentThread)
+                    _incomingDataCheckingThread.Join();
                 _success = Succeeded(FT_Close(_deviceHandle));
                 if (_success)
                     this.OnDisconnected();
@@ -1376,11 +1386,11 @@ namespace LORRIVEX.Comms.USB
         private void Initialize()
         {
             // Order matters. The device is reset first, then timeouts, baud rate, data format and
-            // flow control are applied on top. The result is 2000 ms timeouts, the stored rate,
-            // 8N1 and no flow control.
+            // flow control are applied on top. The result is the stored timeouts and rate, 8N1 and
+            // no flow control.
             this.Reset();
 
-            this.SetTimeouts(FT_DEFAULT_RX_TIMEOUT, FT_DEFAULT_TX_TIMEOUT);
+            this.SetTimeouts(_readTimeout, _writeTimeout);
             this.SetBaudRate(_baudRate);
             this.SetDataFormat(FT_BITS_8, FT_STOP_BITS_1, FT_PARITY_NONE);
             this.SetFlowControl(FT_FLOW_NONE, FT_XON_CHAR, FT_XOFF_CHAR);

@@ -250,7 +250,10 @@ namespace LORRIVEX.Comms.USB
         {
             // Iterate over a copy because dead entries are removed from _devices inside the loop.
             // Removing from the list being enumerated would throw InvalidOperationException.
-            var devices = _devices.ToArray();
+            // Devices register on their own threads, so the list is only touched under its lock.
+            WeakReference<Device>[] devices;
+            lock (_devices)
+                devices = _devices.ToArray();
             foreach (var weakReferenceToDevice in devices)
             {
                 // Each device gets its own try block, so one failing device is logged and the rest
@@ -266,7 +269,8 @@ namespace LORRIVEX.Comms.USB
                     {
                         // The device has been collected. The stale entry is pruned here rather
                         // than by the device.
-                        _devices.Remove(weakReferenceToDevice);
+                        lock (_devices)
+                            _devices.Remove(weakReferenceToDevice);
                     }
                 }
                 catch (Exception ex)
@@ -280,7 +284,9 @@ namespace LORRIVEX.Comms.USB
         {
             // Copy for the same reason as in the added handler: entries may be removed while
             // looping.
-            var devices = _devices.ToArray();
+            WeakReference<Device>[] devices;
+            lock (_devices)
+                devices = _devices.ToArray();
             foreach (var weakReferenceToDevice in devices)
             {
                 try
@@ -292,7 +298,8 @@ namespace LORRIVEX.Comms.USB
                     }
                     else
                     {
-                        _devices.Remove(weakReferenceToDevice);
+                        lock (_devices)
+                            _devices.Remove(weakReferenceToDevice);
                     }
                 }
                 catch (Exception ex)
@@ -309,27 +316,33 @@ namespace LORRIVEX.Comms.USB
         /// </summary>
         public static void AddDevice(Device device)
         {
-            var deviceReferenceAlreadyExists = _devices.Any(x =>
+            lock (_devices)
             {
-                Device wrefVal;
-                return (x.TryGetTarget(out wrefVal) && wrefVal == device);
-            });
-            if (!deviceReferenceAlreadyExists)
-                _devices.Add(new WeakReference<Device>(device));
+                var deviceReferenceAlreadyExists = _devices.Any(x =>
+                {
+                    Device wrefVal;
+                    return (x.TryGetTarget(out wrefVal) && wrefVal == device);
+                });
+                if (!deviceReferenceAlreadyExists)
+                    _devices.Add(new WeakReference<Device>(device));
+            }
         }
 
         public static void RemoveDevice(Device device)
         {
             // SingleOrDefault would throw if two entries matched, so this depends on AddDevice's
             // duplicate check. An unregistered device is a no-op.
-            var deviceToRemove = _devices.SingleOrDefault(x =>
+            lock (_devices)
             {
-                Device wrefVal;
-                return (x.TryGetTarget(out wrefVal) && wrefVal == device);
-            });
+                var deviceToRemove = _devices.SingleOrDefault(x =>
+                {
+                    Device wrefVal;
+                    return (x.TryGetTarget(out wrefVal) && wrefVal == device);
+                });
 
-            if (deviceToRemove != null)
-                _devices.Remove(deviceToRemove);
+                if (deviceToRemove != null)
+                    _devices.Remove(deviceToRemove);
+            }
         }
     }
 }
