@@ -115,9 +115,10 @@ namespace LORRIVEX.Comms.TCPIP
 		#region Private Methods
 
 		/// <summary>
-		/// Returns the element name between the first '&lt;' that opens no declaration ("&lt;?...?&gt;")
-		/// and the next '&gt;', or "" when either is missing, cut at the first white space so that
-		/// attributes are left out. Example: "xx&lt;?xml version='1.0'?&gt;&lt;Msg a='1'&gt;..." gives "Msg".
+		/// Returns the element name between the first '&lt;' that opens no declaration
+		/// ("&lt;?...?&gt;") and the next '&gt;', or "" when either is missing, cut at the first white
+		/// space so that attributes are left out. Example:
+		/// "xx&lt;?xml version='1.0'?&gt;&lt;Msg a='1'&gt;..." gives "Msg".
 		/// </summary>
 		private string FindRootNode(string s)
 		{

@@ -937,7 +937,8 @@ namespace LORRIVEX.Comms.USB
                 // Try to read as long as the timeout time passed
                 while ((_diff.TotalMilliseconds < _readTimeout) && (bytesRead < bytesToRead))
                 {
-                    // Each call reads only what is still missing and adds it behind what came before.
+                    // Each call reads only what is still missing and adds it behind what came
+                    // before.
                     Byte[] _chunk = new Byte[bytesToRead - bytesRead];
                     UInt32 _chunkRead = 0;
                     _return = FT_Read(_deviceHandle, _chunk, bytesToRead - bytesRead, ref _chunkRead);
