@@ -319,7 +319,7 @@ namespace LORRIVEX.Comms.USB
         private bool _isOpen = false;
         public bool IsOpen { get { return _isOpen; } }
 
-        private bool _isInactive = true;
+        private bool _isInputActive = true;
 
         /// <summary>
         /// Returns the flag changed by StopInTask and RestartInTask: true until StopInTask
@@ -327,7 +327,7 @@ namespace LORRIVEX.Comms.USB
         /// </summary>
         public bool IsInputActive
         {
-            get { return _isInactive; }
+            get { return _isInputActive; }
         }
 
         private UInt32 _readTimeout = FT_DEFAULT_RX_TIMEOUT;
@@ -465,13 +465,13 @@ namespace LORRIVEX.Comms.USB
             if (_isOpen)
             {
                 // Check if device is really inactive before we restart it
-                if (!_isInactive)
+                if (!_isInputActive)
                 {
                     _return = FT_RestartInTask(_deviceHandle);
 
                     // If restarting works, set the flag back
                     if (_return == FT_OK)
-                        _isInactive = true;
+                        _isInputActive = true;
 
                 }
                 else
@@ -498,7 +498,7 @@ namespace LORRIVEX.Comms.USB
 
                 // The flag is cleared only when the driver call succeeds.
                 if (_return == FT_OK)
-                    _isInactive = false;
+                    _isInputActive = false;
             }
             else
             {
