@@ -457,13 +457,10 @@ namespace LORRIVEX.Comms.Serial
 
         /// <summary>
         /// Shallow copy: the clone shares the same SafeSerialPort and the same event subscribers.
-        /// The object built on the line before is discarded.
         /// </summary>
         public ICommunication Clone()
         {
-            Serial_Client clone = new Serial_Client();
-            clone = (Serial_Client)(this.MemberwiseClone());
-            return clone;
+            return (Serial_Client)this.MemberwiseClone();
         }
 
         /// <summary>

@@ -207,7 +207,7 @@ namespace LORRIVEX.Comms.TCPIP
 		/// </summary>
 		private void OnException(Exception exception, int info)
 		{
-			if(exception as XmlException != null)
+			if(exception is XmlException)
 			{
                 throw(new TcpXmlServerException("Exception in Xml Handling", exception));
 			}

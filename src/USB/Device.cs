@@ -257,11 +257,7 @@ namespace LORRIVEX.Comms.USB
                 if (_startOfFrame != null)
                     return _startOfFrame;
                 else
-                {
-                    byte[] _return = new byte[0];
-
-                    return _return;
-                }
+                    return new byte[0];
             }
             set { _startOfFrame = value; }
         }
@@ -272,11 +268,7 @@ namespace LORRIVEX.Comms.USB
                 if (_endOfFrame != null)
                     return _endOfFrame;
                 else
-                {
-                    byte[] _return = new byte[0];
-
-                    return _return;
-                }
+                    return new byte[0];
             }
             set { _endOfFrame = value; }
         }
@@ -412,12 +404,8 @@ namespace LORRIVEX.Comms.USB
         /// </summary>
         public ICommunication Clone()
         {
-            Device _usbDevice = new Device();
-
             // Copy all properties
-            _usbDevice = (Device)this.MemberwiseClone();
-
-            return _usbDevice;
+            return (Device)this.MemberwiseClone();
         }
         #endregion
         #region Class methods
