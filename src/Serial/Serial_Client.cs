@@ -595,7 +595,7 @@ namespace LORRIVEX.Comms.Serial
 
                     _serialPort = null;
                     GC.Collect(GC.MaxGeneration);
-                    System.Threading.Thread.Sleep(200);
+                    Thread.Sleep(200);
 
                     OnDisconnected();
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Threading;
 using System.Runtime.InteropServices;
-using LORRIVEX;
 using LORRIVEX.Utils;
 
 namespace LORRIVEX.Comms.USB
@@ -970,7 +969,7 @@ namespace LORRIVEX.Comms.USB
                     if (_return == FT_OK)
                         break;
                     else
-                        System.Threading.Thread.Sleep(1000);
+                        Thread.Sleep(1000);
                 }
 
                 if (Succeeded(_return))
@@ -1005,7 +1004,7 @@ namespace LORRIVEX.Comms.USB
                     if (_return == FT_OK)
                         break;
                     else
-                        System.Threading.Thread.Sleep(1000);
+                        Thread.Sleep(1000);
                 }
 
                 // Has baudrate been set?
@@ -1046,7 +1045,7 @@ namespace LORRIVEX.Comms.USB
                 if (_return == FT_OK)
                     break;
                 else
-                    System.Threading.Thread.Sleep(1000);
+                    Thread.Sleep(1000);
             }
 
             // Any other error as FT_DEVICE_NOT_FOUND?
@@ -1072,7 +1071,7 @@ namespace LORRIVEX.Comms.USB
 
             // An explicit close also unregisters from the notification service, so no further
             // removal or return events arrive.
-            USB.DeviceNotificationService.RemoveDevice(this);
+            DeviceNotificationService.RemoveDevice(this);
 
             return success;
         }
@@ -1404,7 +1403,7 @@ namespace LORRIVEX.Comms.USB
 
             // Registers with the notification service so removal and return of the device reach
             // NotifyUsbDeviceRemoved and NotifyUsbDeviceAdded.
-            USB.DeviceNotificationService.AddDevice(this);
+            DeviceNotificationService.AddDevice(this);
 
             bool accept = true;
             this.OnConnect(null, ref accept);

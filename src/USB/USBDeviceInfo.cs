@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using LORRIVEX.Logging;
 using LORRIVEX.Utils;
 using LORRIVEX.Utils.Devices;
 
@@ -194,21 +195,21 @@ namespace LORRIVEX.Comms.USB
         /// </summary>
         public string GetDeviceSerialNumberAsString()
         {
-            string strSerialNumber = global::LORRIVEX.Utils.Functions.GetStringFromByteArray(_serialNumber);
+            string strSerialNumber = Functions.GetStringFromByteArray(_serialNumber);
             if (strSerialNumber != null)
                 strSerialNumber = strSerialNumber.Trim('\0');
             return strSerialNumber;
         }
         public string GetDeviceDescriptionAsString()
         {
-            string strDescription = global::LORRIVEX.Utils.Functions.GetStringFromByteArray(this.DescriptionBytes);
+            string strDescription = Functions.GetStringFromByteArray(this.DescriptionBytes);
             if (strDescription != null)
                 strDescription = strDescription.Trim('\0');
             return strDescription;
         }
         public string GetDeviceDummyValueAsString()
         {
-            string strDummy = global::LORRIVEX.Utils.Functions.GetStringFromByteArray(this.Dummy);
+            string strDummy = Functions.GetStringFromByteArray(this.Dummy);
             if (strDummy != null)
                 strDummy = strDummy.Trim('\0');
             return strDummy;
@@ -275,7 +276,7 @@ namespace LORRIVEX.Comms.USB
                 }
                 catch (Exception ex)
                 {
-                    global::LORRIVEX.Logging.ApplicationLogger.LogError($"Error occured while notifying device about USB device change", ex);
+                    ApplicationLogger.LogError("Error occured while notifying device about USB device change", ex);
                 }
             }
         }
@@ -304,7 +305,7 @@ namespace LORRIVEX.Comms.USB
                 }
                 catch (Exception ex)
                 {
-                    global::LORRIVEX.Logging.ApplicationLogger.LogError($"Error occured while notifying device about USB device change", ex);
+                    ApplicationLogger.LogError("Error occured while notifying device about USB device change", ex);
                 }
             }
         }
