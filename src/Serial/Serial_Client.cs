@@ -707,7 +707,7 @@ namespace LORRIVEX.Comms.Serial
             int bytesReadThisTime = 0;
             Stopwatch readTimer = null;
             int timeout = ReadTimeout;
-            if (timeout == -1) { timeout = DefaultReadTimeout; }
+            if (timeout == SerialPort.InfiniteTimeout) { timeout = DefaultReadTimeout; }
             try
             {
                 buffer = new byte[0];

@@ -151,18 +151,18 @@ namespace LORRIVEX.Comms.USB
         public string GetDeviceTypeAsString()
         {
             string strType = "";
-            switch (this.Type)
+            switch ((DeviceTypes)this.Type)
             {
-                case 0x00002:
+                case DeviceTypes.FT_DEVICE_100AX:
                     strType = "FT_DEVICE_100AX";
                     break;
-                case 0x00004:
+                case DeviceTypes.FT_DEVICE_2232C:
                     strType = "FT_DEVICE_2232C";
                     break;
-                case 0x00001:
+                case DeviceTypes.FT_DEVICE_AM:
                     strType = "FT_DEVICE_AM";
                     break;
-                case 0x00000:
+                case DeviceTypes.FT_DEVICE_BM:
                     strType = "FT_DEVICE_BM";
                     break;
                 default:
