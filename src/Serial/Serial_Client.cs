@@ -229,12 +229,12 @@ namespace LORRIVEX.Comms.Serial
         {
             get
             {
-                int BytesRead = 0;
+                int bytesToRead = 0;
                 if (_serialPort != null)
                 {
-                    BytesRead = _serialPort.BytesToRead;
+                    bytesToRead = _serialPort.BytesToRead;
                 }
-                return BytesRead;
+                return bytesToRead;
             }
         }
 
@@ -873,6 +873,6 @@ namespace LORRIVEX.Comms.Serial
             OnError(error);
         }
 
-        #endregion Excposed Methods
+        #endregion Exposed Methods
     }
 }

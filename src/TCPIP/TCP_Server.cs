@@ -78,7 +78,7 @@ namespace LORRIVEX.Comms.TCPIP
 
 		#endregion
 
-		#region Private Methodx
+		#region Private Methods
 
 		/// <summary>
 		/// Drops null or closed clients, walking backwards so RemoveAt does not skip the element

@@ -86,7 +86,7 @@ namespace LORRIVEX.Comms.USB
         public const UInt16 FT_FLOW_DTR_DSR = 0x0200;
         public const UInt16 FT_FLOW_XON_XOFF = 0x0400;
         #endregion
-        #region SpefialFlowControlCharaters
+        #region SpecialFlowControlCharacters
         public const Byte FT_XON_CHAR = 0x11;
         public const Byte FT_XOFF_CHAR = 0x13;
         #endregion
