@@ -545,7 +545,7 @@ namespace LORRIVEX.Comms.Serial
                     success = true;
                 }
 
-                ApplicationLogger.LogDebug(string.Format("Port {0} open = "+success.ToString()+".", _portNumber));
+                ApplicationLogger.LogDebug(string.Format("Port {0} open = {1}.", _portNumber, success));
             }
             catch (Exception er)
             {

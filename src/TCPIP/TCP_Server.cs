@@ -94,7 +94,7 @@ namespace LORRIVEX.Comms.TCPIP
 				{
 					for (i = _tcpClients.Count - 1; i > -1; i--)
 					{
-						if (_tcpClients[i] == null || (_tcpClients[i] != null && !_tcpClients[i].IsOpen))
+						if (_tcpClients[i] == null || !_tcpClients[i].IsOpen)
                             _tcpClients.RemoveAt(i);
 					}
 				}

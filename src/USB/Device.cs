@@ -301,7 +301,6 @@ namespace LORRIVEX.Comms.USB
                         _baudRate = value;
                         break;
                     default:
-                        value = _baudRate;
                         break;
                 }
             }
@@ -335,8 +334,6 @@ namespace LORRIVEX.Comms.USB
                     _readTimeout = Convert.ToUInt32(value);
                     this.SetTimeouts(_readTimeout, _writeTimeout);
                 }
-                else
-                    value = Convert.ToInt32(_readTimeout);
             }
         }
 
@@ -352,8 +349,6 @@ namespace LORRIVEX.Comms.USB
                     _writeTimeout = Convert.ToUInt32(value);
                     SetTimeouts(_readTimeout, _writeTimeout);
                 }
-                else
-                    value = Convert.ToInt32(_writeTimeout);
             }
         }
 
