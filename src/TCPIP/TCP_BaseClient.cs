@@ -153,19 +153,19 @@ namespace LORRIVEX.Comms.TCPIP
                 switch (this._encodingFormat)
                 {
                     case EncodingFormat.UTF7:
-                        byteString = System.Text.Encoding.UTF7.GetBytes(outString);
+                        byteString = Encoding.UTF7.GetBytes(outString);
                         break;
                     case EncodingFormat.UTF8:
-                        byteString = System.Text.Encoding.UTF8.GetBytes(outString);
+                        byteString = Encoding.UTF8.GetBytes(outString);
                         break;
                     case EncodingFormat.UTF32:
-                        byteString = System.Text.Encoding.UTF32.GetBytes(outString);
+                        byteString = Encoding.UTF32.GetBytes(outString);
                         break;
                     case EncodingFormat.Unicode:
-                        byteString = System.Text.Encoding.Unicode.GetBytes(outString);
+                        byteString = Encoding.Unicode.GetBytes(outString);
                         break;
                     case EncodingFormat.ASCII:
-                        byteString = System.Text.Encoding.ASCII.GetBytes(outString);
+                        byteString = Encoding.ASCII.GetBytes(outString);
                         break;
                 }//switch
             }
@@ -191,19 +191,19 @@ namespace LORRIVEX.Comms.TCPIP
                 switch (this._encodingFormat)
                 {
                     case EncodingFormat.Unicode:
-                        outString = System.Text.Encoding.Unicode.GetString(bytes);
+                        outString = Encoding.Unicode.GetString(bytes);
                         break;
                     case EncodingFormat.UTF7:
-                        outString = System.Text.Encoding.UTF7.GetString(bytes);
+                        outString = Encoding.UTF7.GetString(bytes);
                         break;
                     case EncodingFormat.UTF8:
-                        outString = System.Text.Encoding.UTF8.GetString(bytes);
+                        outString = Encoding.UTF8.GetString(bytes);
                         break;
                     case EncodingFormat.UTF32:
-                        outString = System.Text.Encoding.UTF32.GetString(bytes);
+                        outString = Encoding.UTF32.GetString(bytes);
                         break;
                     case EncodingFormat.ASCII:
-                        outString = System.Text.Encoding.ASCII.GetString(bytes);
+                        outString = Encoding.ASCII.GetString(bytes);
                         break;
                 }//switch
             }
@@ -267,7 +267,7 @@ namespace LORRIVEX.Comms.TCPIP
                 // so lost data is never taken as sent.
                 if (_tcpClient.Client != null)
                 {
-                    if (_tcpClient.Client.Connected == true)
+                    if (_tcpClient.Client.Connected)
                     {
                         NetworkStream networkStream = _tcpClient.GetStream();
                         networkStream.Write(outData, 0, length);
