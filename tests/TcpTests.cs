@@ -93,8 +93,7 @@ namespace LORRIVEX.Comms.Tests
                 var c = (TCP_Client)sender;
                 if (c.GetInBufferAsString() == "ping")
                 {
-                    string question;
-                    c.ReadString(out question);
+                    c.ClearInBuffer();
                     served = c;
                     c.Write("pong");
                 }

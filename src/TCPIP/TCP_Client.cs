@@ -71,19 +71,6 @@ namespace LORRIVEX.Comms.TCPIP
         }
 
         /// <summary>
-        /// Gives the buffered text in the client's encoding and takes it out of the buffer.
-        /// </summary>
-        public bool ReadString(out string buffer)
-        {
-            lock (ThreadLock)
-            {
-                buffer = GetInBufferAsString();
-                ClearInBuffer();
-            }
-            return true;
-        }
-
-        /// <summary>
         /// Closes the socket and raises Disconnected; a second call does nothing.
         /// </summary>
         public void Close()
